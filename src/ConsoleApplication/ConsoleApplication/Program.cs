@@ -45,8 +45,8 @@ namespace ConsoleApplication1
             }
             catch (Exception)
             {
-                string reportPath = rootDirectory + @"\Reports";
-                string fileName = @"\c#Error.csv";
+                string reportPath = rootDirectory + @"/Reports";
+                string fileName = @"/c#Error.csv";
                 string fullPath = reportPath + fileName;
 
                 File.WriteAllText(fullPath, "");
@@ -65,7 +65,7 @@ namespace ConsoleApplication1
 
         private static void SetData(Data data)
         {
-            using (StreamReader sr = new StreamReader(rootDirectory + @"\CSVCodes\BundlesLocations.csv"))
+            using (StreamReader sr = new StreamReader(rootDirectory + @"/CSVCodes/BundlesLocations.csv"))
             {
                 while (!sr.EndOfStream)
                 {
@@ -136,8 +136,8 @@ namespace ConsoleApplication1
 
         private static void AddCSVLine(string line)
         {
-            string reportPath = rootDirectory + @"\Reports";
-            string fileName = @"\BundleInstallerReport.csv";
+            string reportPath = rootDirectory + @"/Reports";
+            string fileName = @"/BundleInstallerReport.csv";
             string fullPath = reportPath + fileName;
 
             bool exists = System.IO.Directory.Exists(reportPath);
