@@ -41,26 +41,26 @@ namespace ConsoleApplication.Tests
             }
             string broken = Path.Combine(root, "broken.zip");
             File.WriteAllText(broken, "no bundle");
+            string missing = Path.Combine(root, "missing.zip");
             Directory.CreateDirectory(Path.Combine(root, "CSVCodes"));
-            File.WriteAllLines(Path.Combine(root, "CSVCodes", "BundlesLocations.csv"), new[] { bundle, "", broken });
+            File.WriteAllLines(Path.Combine(root, "CSVCodes", "BundlesLocations.csv"), new[] { bundle, "", broken, missing });
 
             Run();
 
             string[] report = File.ReadAllLines(Path.Combine(root, "Reports", "BundleInstallerReport.csv"));
-            Assert.Equal(3, report.Length);
+            Assert.Equal(4, report.Length);
             Assert.Equal("Code,Installed,Error", report[0]);
             Assert.Equal(bundle + ", true, ", report[1]);
             Assert.Matches("^" + Regex.Escape(broken) + ", false, .+", report[2]);
+            Assert.Matches("^" + Regex.Escape(missing) + ", false, .+", report[3]);
         }
 
         [Fact]
         public void WritesTheErrorFileWhenTheRunFails()
         {
-            Directory.CreateDirectory(Path.Combine(root, "Reports"));
-
             Run();
 
-            Assert.True(File.Exists(Path.Combine(root, "Reports", "c#Error.csv")));
+            Assert.Contains("BundlesLocations.csv", File.ReadAllText(Path.Combine(root, "Reports", "c#Error.csv")));
         }
     }
 }

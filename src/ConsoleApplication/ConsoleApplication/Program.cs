@@ -43,13 +43,14 @@ namespace ConsoleApplication1
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 string reportPath = rootDirectory + @"/Reports";
                 string fileName = @"/c#Error.csv";
                 string fullPath = reportPath + fileName;
 
-                File.WriteAllText(fullPath, "");
+                Directory.CreateDirectory(reportPath);
+                File.WriteAllText(fullPath, ex.Message);
             }
         }
         private static void ss_ChooseProfile(object sender, ChooseProfileEventArgs e)
@@ -106,16 +107,16 @@ namespace ConsoleApplication1
 
                 Environment.SetEnvironmentVariable("SPS_DISABLECERTPIN", "1", EnvironmentVariableTarget.Process);
 
-                ss.EnsureAuthenticated();
-                Stream src = File.Open(bundleLocation, System.IO.FileMode.Open);
-
-                var manager = ss.GetService<IBundleManager>();
-                var p = new Progress<ProgressEventArgs>(ev => Console.WriteLine(ev.Message + " " + ev.Value));
-                var cts = new CancellationTokenSource();
-                var ct = new CancellationToken();
-
                 try
                 {
+                    ss.EnsureAuthenticated();
+                    Stream src = File.Open(bundleLocation, System.IO.FileMode.Open);
+
+                    var manager = ss.GetService<IBundleManager>();
+                    var p = new Progress<ProgressEventArgs>(ev => Console.WriteLine(ev.Message + " " + ev.Value));
+                    var cts = new CancellationTokenSource();
+                    var ct = new CancellationToken();
+
                     await manager.InstallAsync(src, p, ct);
 
                     Program.AddCSVLine(bundleLocation + ", true, ");           
