@@ -114,7 +114,6 @@ namespace ConsoleApplication1
 
                     var manager = ss.GetService<IBundleManager>();
                     var p = new Progress<ProgressEventArgs>(ev => Console.WriteLine(ev.Message + " " + ev.Value));
-                    var cts = new CancellationTokenSource();
                     var ct = new CancellationToken();
 
                     await manager.InstallAsync(src, p, ct);
